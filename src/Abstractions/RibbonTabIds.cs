@@ -1,0 +1,12 @@
+namespace SmartSlopeGenerator.Abstractions
+{
+    /// <summary>Shared 'GR Tools' tab identity.</summary>
+    public static class RibbonTabIds
+    {
+        /// <summary>
+        /// Must stay equal to RibbonBuilder.ObvaRiaTabId, the same shared tab identity.
+        /// </summary>
+        public const string ObvaRiaGroup = "OBVARIAGROUP_TOOLS_TAB";
+        public const string ObvaRiaGroupTitle = "GR Tools";
+    }
+}

@@ -1,0 +1,4 @@
+namespace SmartSlopeGenerator.UI;
+
+/// <summary>Base of the vector shapes drawn by the preview.</summary>
+public abstract record PreviewShape;
