@@ -350,10 +350,10 @@ namespace SmartSlopeGenerator.Cad
                             crestId,
                             toeId,
                             vm.BuildRequest(globalStartDist, globalEndDist, Array.Empty<AdjustedRange>()),
-                            out globalStartDist,
-                            out globalEndDist,
-                            out mode,
-                            onUndoRequested: () => UndoLastSlope(doc, ed, undoStack));
+                            ref globalStartDist,
+                            ref globalEndDist,
+                            ref mode,
+                            performUndo: () => UndoLastSlope(doc, ed, undoStack));
                     }
                     finally
                     {
@@ -811,7 +811,7 @@ namespace SmartSlopeGenerator.Cad
         /// The version has three parts, for example "1.4.2", and is "?" when the assembly has no
         /// version.
         /// </summary>
-        private static string PluginVersion =>
+        internal static string PluginVersion =>
             typeof(SlopeCommand).Assembly.GetName().Version?.ToString(3) ?? "?";
 
         private void ReportCadFailure(Editor ed, Gssoft.Gscad.Runtime.Exception acEx)

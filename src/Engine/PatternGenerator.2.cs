@@ -20,7 +20,7 @@ namespace SmartSlopeGenerator.Engine
 
                 var c = reverse ? s.Toe3D : s.Crest3D;
                 var t = reverse ? s.Crest3D : s.Toe3D;
-                var topSide = request.AutoOrient ? (reverse ? SlopeSide.Left : SlopeSide.Right) : SlopeSide.Unscanned;
+                var topSide = request.AutoOrient ? (reverse ? SlopeSide.Cut : SlopeSide.Fill) : SlopeSide.Generic;
 
                 var start = request.Is3D ? c : new Pt3(c.X, c.Y, 0.0);
                 var end = request.Is3D ? t : new Pt3(t.X, t.Y, 0.0);
@@ -37,7 +37,7 @@ namespace SmartSlopeGenerator.Engine
                 else if (request.Style == PatternStyle.LongTwoShorts) isShort = (i % 3 != 0);
 
                 double computedLength = vec.Length - request.Offset;
-                if (request.Style != PatternStyle.Uniform && isShort) computedLength *= shortRatio;
+                if (request.Style != PatternStyle.Fixed && isShort) computedLength *= shortRatio;
                 if (computedLength < 0) computedLength = 0;
                 // Strokes shortened away by Offset are dropped here without adding to
                 // skippedStations.

@@ -54,7 +54,7 @@ namespace SmartSlopeGenerator.Engine
             {
                 double stationCount = System.Math.Abs(request.EndDistance - request.StartDistance) / request.Step + 1.0;
                 // Any line ending doubles the strokes per station.
-                int linesPerStation = request.Ending == LineEnding.None ? 1 : 2;
+                int linesPerStation = request.Ending == StrokeEnding.None ? 1 : 2;
                 double primitiveCount = stationCount * linesPerStation;
 
                 if (primitiveCount > request.MaxPrimitiveBudget)

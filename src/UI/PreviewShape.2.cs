@@ -6,7 +6,7 @@ namespace SmartSlopeGenerator.UI
     /// <summary>
     /// 预览形状抽象基类
     /// </summary>
-    public abstract record PreviewShape;
+    public abstract partial record PreviewShape;
 
     /// <summary>
     /// 预览线段

@@ -1,4 +1,4 @@
 namespace SmartSlopeGenerator.UI;
 
 /// <summary>Base of the vector shapes drawn by the preview.</summary>
-public abstract record PreviewShape;
+public abstract partial record PreviewShape;

@@ -544,22 +544,22 @@ namespace SmartSlopeGenerator.UI
                 : crest.Length;
 
             SlopeRequest request = new SlopeRequest(
-                StepMetres: step,
-                RatioPercent: _ratioPercent,
-                OffsetMetres: _offset * WorldUnitsPerMetre,
+                Step: step,
+                ShortStrokeRatioPercent: _ratioPercent,
+                Offset: _offset * WorldUnitsPerMetre,
                 Style: _style,
                 Ending: _ending,
-                Triangles: _triangles,
+                DrawTriangles: _triangles,
                 AutoOrient: false,        // colours are applied by the host, not the engine
                 Is3D: is3D,
-                Background: _background,
-                UserBoundaryInclineDegrees: 0,
-                AlongLineLength: alongLength,
-                OverlappingRanges: null,
-                MaxPrimitives: 20000,
+                BuildBoundary: _background,
+                StartDistance: 0,
+                EndDistance: alongLength,
+                Adjustments: null,
+                MaxPrimitiveBudget: 20000,
                 Perpendicular: _perpendicular,
-                TaperWidthPercent: _taperWidthPercent,
-                SkipOverlapping: _skipOverlapping,
+                TaperBaseWidthPercent: _taperWidthPercent,
+                SkipOverlappingStrokes: _skipOverlapping,
                 0.05);
 
             if (!SlopeRequestValidator.Validate(request).IsValid)
