@@ -9,8 +9,11 @@ namespace SmartSlopeGenerator.UI;
 /// </summary>
 public sealed class JsonSettingsStore : ISettingsStore
 {
-    private static string SettingsPath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SmartSlopeGenerator", "settings.json");
+    private static string SettingsPath => Path.Combine(AppDataFolder, "SmartSlopeGenerator", "settings.json");
+
+    /// <summary>The user's application data folder, named even before it exists.</summary>
+    internal static string AppDataFolder =>
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify);
 
     /// <summary>The saved settings, or null when there is no file or it cannot be read.</summary>
     public T Load<T>() where T : class => (SettingsMigration.TryRead(SettingsPath) as T)!;
@@ -26,8 +29,8 @@ public sealed class JsonSettingsStore : ISettingsStore
 public static class SettingsMigration
 {
     /// <summary>The legacy settings (LayerName and StrokeColor kept for Normalize), or null.</summary>
-    public static SlopeSettings? TryMigrateLegacy() => TryRead(Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Draw_Slopes", "settings.json"));
+    public static SlopeSettings? TryMigrateLegacy() =>
+        TryRead(Path.Combine(JsonSettingsStore.AppDataFolder, "Draw_Slopes", "settings.json"));
 
     internal static SlopeSettings? TryRead(string path)
     {
