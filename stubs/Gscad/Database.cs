@@ -208,8 +208,6 @@ namespace Gssoft.Gscad.DatabaseServices
             value.Detach += () => _names.Remove(name);
             return id;
         }
-
-        public bool Contains(string key) => _names.ContainsKey(key);
     }
 
     public sealed class LayerTable : IdContainer

@@ -57,7 +57,9 @@ public class SettingsAndReproTests
         var current = new SlopeSettings { GenericLayerName = "NEW", LayerName = "OLD" };
         current.Normalize();
         Assert.Equal("NEW", current.GenericLayerName);
-        Assert.Equal("C-TOPO-SLOPE", new SlopeSettings().Let(s => s.Normalize()).GenericLayerName);
+        var fresh = new SlopeSettings();
+        fresh.Normalize();
+        Assert.Equal("C-TOPO-SLOPE", fresh.GenericLayerName);
     }
 
     [Fact]
@@ -86,14 +88,5 @@ public class SettingsAndReproTests
         SlopeResult direct = SlopeEngine.Solve(request, new PolylineSampledCurve(request.SimplifyTolerance, false, crestPoints),
             new PolylineSampledCurve(request.SimplifyTolerance, false, toePoints));
         Assert.Equal(direct.Primitives, SlopeEngine.Solve(replayed, crest, toe).Primitives);
-    }
-}
-
-internal static class TestExtensions
-{
-    public static T Let<T>(this T value, Action<T> action)
-    {
-        action(value);
-        return value;
     }
 }
