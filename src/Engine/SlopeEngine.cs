@@ -25,7 +25,7 @@ namespace SmartSlopeGenerator.Engine
             IReadOnlyList<StationSample> samples = SolveSamples(request, crest, toe);
 
             List<SlopePrimitive> primitives = PatternGenerator.Generate(
-                request, samples, out int budgetClippedStations);
+                request, samples, out int degenerateStations);
 
             bool boundaryStopped = false;
             // Stays empty (never null) when no boundary is requested.
@@ -36,7 +36,7 @@ namespace SmartSlopeGenerator.Engine
             return new SlopeResult(
                 primitives,
                 boundary,
-                new SlopeDiagnostics(samples.Count, budgetClippedStations, primitives.Count, boundaryStopped));
+                new SlopeDiagnostics(samples.Count, degenerateStations, primitives.Count, boundaryStopped));
         }
 
         /// <summary>Sample list shared by both preview and commit.</summary>

@@ -224,8 +224,10 @@ namespace SmartSlopeGenerator.UI
             _planFit = ComputeFit(_planWorld);
             _isoFit = ComputeFit(_isoWorld);
             _morphable = AreMorphPaired(_planWorld, _isoWorld);
+            // Unpaired worlds cannot be blended, so an animation still running lands on its target.
+            if (!_morphable && _driver.IsAnimating) _driver.Snap(_driver.Target);
             // This renders at the current _transitionT, so a rebuild during an animation keeps the
-            // in-between frame instead of jumping.
+            // in-between frame instead of jumping while the worlds stay paired.
             Materialize();
         }
 
@@ -623,11 +625,11 @@ namespace SmartSlopeGenerator.UI
         {
             const int steps = 60;
             List<Pt2> pts = new List<Pt2>();
-            // This samples every 1/60 of the curve length. AreMorphPaired compares point counts,
-            // so the guide morphs only if plan and relief produce the same number of samples.
-            for (double s = 0; s <= curve.Length; s += curve.Length / steps)
+            // This samples every 1/60 of the curve length, always 61 points, so plan and relief
+            // guides pair in AreMorphPaired.
+            for (int i = 0; i <= steps; i++)
             {
-                pts.Add(map(curve.ElevateToSource(curve.PointAtDistance(s))));
+                pts.Add(map(curve.ElevateToSource(curve.PointAtDistance(curve.Length * i / steps))));
             }
             return new WPoly(pts, null, Amber, 2, 1.0, false, GroundDash);
         }
