@@ -2,56 +2,86 @@ using System.Collections.Generic;
 
 namespace SmartSlopeGenerator.Engine
 {
-    /// <summary>
-    /// Everything the slope-pattern generator needs to know, bundled into one immutable record so that
-    /// callers cannot accidentally pass the Step, the Ending and the two distance stations in the wrong order.
-    /// </summary>
-    /// <param name="Step">Station interval.</param>
-    /// <param name="ShortStrokeRatioPercent">Short stroke length relative to <paramref name="Step"/>, as a percentage.</param>
-    /// <param name="Offset">Drawing units between the crest line and the toe line.</param>
-    /// <param name="Style">The pattern style.</param>
-    /// <param name="Ending">Whether strokes finish square, or come to a point.</param>
-    /// <param name="DrawTriangles">Whether triangles are drawn instead of plain strokes.</param>
-    /// <param name="AutoOrient">Whether the pattern may be flipped to suit the selection.</param>
-    /// <param name="Is3D">Whether the stations are sampled in 3D.</param>
-    /// <param name="BuildBoundary">Whether a boundary path is built alongside the strokes.</param>
-    /// <param name="StartDistance">Distance along the setting-out line where the pattern starts.</param>
-    /// <param name="EndDistance">Distance along the setting-out line where the pattern stops.</param>
-    /// <param name="Adjustments">Adjusted stations supplied by the caller; may be <see langword="null"/>.</param>
-    /// <param name="MaxPrimitiveBudget">Upper limit on the number of primitives produced.</param>
-    /// <param name="Perpendicular">Which of the two lines the strokes are measured from.</param>
-    /// <param name="TaperBaseWidthPercent">Shortest stroke as a percentage of the longest in tapered mode.</param>
-    /// <param name="SkipOverlappingStrokes">Whether strokes that would overlap a neighbour are skipped.</param>
-    /// <param name="SimplifyStepFraction">Boundary simplification tolerance as a fraction of <paramref name="Step"/>.</param>
-    public sealed record SlopeRequest(
-        double Step,
-        double ShortStrokeRatioPercent,
-        double Offset,
-        PatternStyle Style,
-        StrokeEnding Ending,
-        bool DrawTriangles,
-        bool AutoOrient,
-        bool Is3D,
-        bool BuildBoundary,
-        double StartDistance,
-        double EndDistance,
-        IReadOnlyList<AdjustedRange> Adjustments = null,
-        int MaxPrimitiveBudget = 20000,
-        PerpendicularTo Perpendicular = PerpendicularTo.BottomLine,
-        double TaperBaseWidthPercent = 25.0,
-        bool SkipOverlappingStrokes = true,
-        double SimplifyStepFraction = 0.05)
+    public static class PatternGenerator
     {
-        /// <summary>Boundary simplification tolerance in drawing units: <see cref="Step"/> times <see cref="SimplifyStepFraction"/>.</summary>
-        public double SimplifyTolerance => Step * SimplifyStepFraction;
-    }
+        public static List<SlopePrimitive> Generate(SlopeRequest request, IReadOnlyList<StationSample> samples, out int skippedStations)
+        {
+            var primitives = new List<SlopePrimitive>();
+            skippedStations = 0;
 
-    /// <summary>The geometric outcome of one slope run.</summary>
-    /// <param name="Primitives">Every line and triangle the caller draws, in the order it should draw them.</param>
-    /// <param name="Boundary">The boundary path, if one was built.</param>
-    /// <param name="Diagnostics">The run's counters.</param>
-    public sealed record SlopeResult(
-        IReadOnlyList<SlopePrimitive> Primitives,
-        IReadOnlyList<Pt3> Boundary,
-        SlopeDiagnostics Diagnostics);
+            double shortRatio = request.ShortStrokeRatioPercent / 100.0;
+
+            for (int i = 0; i < samples.Count; i++)
+            {
+                var s = samples[i];
+                // When the crest is lower than the toe, the ends are swapped so the stroke runs
+                // from the higher edge.
+                bool reverse = request.AutoOrient && s.Crest3D.Z < s.Toe3D.Z;
+
+                var c = reverse ? s.Toe3D : s.Crest3D;
+                var t = reverse ? s.Crest3D : s.Toe3D;
+                var topSide = request.AutoOrient ? (reverse ? SlopeSide.Cut : SlopeSide.Fill) : SlopeSide.Generic;
+
+                var start = request.Is3D ? c : new Pt3(c.X, c.Y, 0.0);
+                var end = request.Is3D ? t : new Pt3(t.X, t.Y, 0.0);
+
+                var vec = end - start;
+                if (vec.Length < 0.001)
+                {
+                    skippedStations++;
+                    continue;
+                }
+
+                bool isShort = false;
+                if (request.Style == PatternStyle.LongOneShort) isShort = (i % 2 != 0);
+                else if (request.Style == PatternStyle.LongTwoShorts) isShort = (i % 3 != 0);
+
+                double computedLength = vec.Length - request.Offset;
+                if (request.Style != PatternStyle.Fixed && isShort) computedLength *= shortRatio;
+                if (computedLength < 0) computedLength = 0;
+                // Strokes shortened away by Offset are dropped here without adding to
+                // skippedStations.
+                if (computedLength <= 0.01) continue;
+
+                var dir = vec.Normalized();
+                var strokeEnd = start + dir * computedLength;
+
+                // A stroke parallel to the Z axis gives a zero cross product, so it gets no
+                // triangle and no tick and falls back to a plain line.
+                var perpLocal = dir.Cross(Vec3.ZAxis);
+                bool hasPerp = perpLocal.Length > 1e-9;
+
+                if (request.DrawTriangles && !isShort && hasPerp)
+                {
+                    var perp = perpLocal.Normalized();
+                    // With Step 10 and 25 percent, halfW is 2.5, so the triangle base is 5 wide.
+                    double halfW = request.Step * (request.TaperBaseWidthPercent / 100.0);
+                    primitives.Add(new TriangleDef(start + (perp * halfW), start - (perp * halfW), strokeEnd) { Side = topSide });
+                }
+                else
+                {
+                    primitives.Add(new LineDef(start, strokeEnd) { Side = topSide });
+                }
+
+                if (isShort)
+                {
+                    if (request.Ending == StrokeEnding.Circle)
+                    {
+                        double r = request.Step * 0.06;
+                        // The circle sits r*6 beyond the stroke end; for example, Step 10 gives r
+                        // 0.6 and a centre 3.6 past the end.
+                        var center = strokeEnd + dir * (r * 3.0) * 2.0;
+                        primitives.Add(new CircleDef(center, r) { Side = topSide });
+                    }
+                    else if (request.Ending == StrokeEnding.TickTShape && hasPerp)
+                    {
+                        var perp = perpLocal.Normalized();
+                        double tl = request.Step * 0.2;
+                        primitives.Add(new TickDef(strokeEnd + perp * tl, strokeEnd - perp * tl) { Side = topSide });
+                    }
+                }
+            }
+            return primitives;
+        }
+    }
 }

@@ -4,12 +4,12 @@ using System.Windows.Media;
 namespace SmartSlopeGenerator.UI
 {
     /// <summary>
-    /// 预览形状抽象基类
+    /// Base of the vector shapes drawn by the preview.
     /// </summary>
     public abstract partial record PreviewShape;
 
     /// <summary>
-    /// 预览线段
+    /// A straight preview line.
     /// </summary>
     public sealed record PreviewLine(
         double X1,
@@ -20,7 +20,7 @@ namespace SmartSlopeGenerator.UI
         double Thickness) : PreviewShape;
 
     /// <summary>
-    /// 预览圆形
+    /// A filled preview circle.
     /// </summary>
     public sealed record PreviewCircle(
         Point Center,
@@ -28,7 +28,7 @@ namespace SmartSlopeGenerator.UI
         Brush Fill) : PreviewShape;
 
     /// <summary>
-    /// 预览多边形
+    /// A filled preview polygon.
     /// </summary>
     public sealed record PreviewPolygon(
         PointCollection Points,
@@ -37,7 +37,7 @@ namespace SmartSlopeGenerator.UI
         double Opacity) : PreviewShape;
 
     /// <summary>
-    /// 预览折线
+    /// A preview polyline, dashed when Dash is set.
     /// </summary>
     public sealed record PreviewPolyline(
         PointCollection Points,
