@@ -242,8 +242,8 @@ internal sealed class CadSampledCurve : ISampledCurve, IDisposable
                 return null;
             }
 
-            var reduced = CurveSimplifier.Simplify(verts, closed, tolerance, out int kept);
-            if (kept == 0 || reduced.Count < 2)
+            var reduced = CurveSimplifier.Simplify(verts, closed, tolerance, out int dropped);
+            if (dropped == 0 || reduced.Count < 2)
             {
                 return null; // keep the full-resolution projection untouched
             }

@@ -156,9 +156,9 @@ namespace SmartSlopeGenerator.Cad
                 s.AppendLine("  - Id='" + (t.Id ?? "(null)") + "'  Title='" + (t.Title ?? "(null)") +
                              "'  Panels=" + t.Panels.Count.ToString(CultureInfo.InvariantCulture));
             }
-            RibbonTab? sp = FindPanelTab(ribbon);
+            RibbonTab? panelTab = FindPanelTab(ribbon);
             s.AppendLine("Our panel (SSG_SLOPE_TOOLS_PANEL) : " +
-                (sp == null ? "ABSENT" : $"present on tab Id='{sp.Id ?? "(null)"}' Title='{sp.Title ?? "(null)"}'"));
+                (panelTab == null ? "ABSENT" : $"present on tab Id='{panelTab.Id ?? "(null)"}' Title='{panelTab.Title ?? "(null)"}'"));
             s.AppendLine("Host-owned tabs allowed : " +
                 (HostInfo.UseHostOwnedTab ? "yes" : "NO (policy: this host gets our own tab only)"));
             RibbonTab? host = HostInfo.UseHostOwnedTab ? FindHostThirdPartyTab(ribbon) : null;

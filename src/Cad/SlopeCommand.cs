@@ -792,7 +792,7 @@ namespace SmartSlopeGenerator.Cad
         {
             // A null style colour falls back to the role's default, which applies only when the
             // layer is created. newlyCreatedId stays null when the layer already existed.
-            string resolved = LayerService.EnsureLayerExists(
+            string? warning = LayerService.EnsureLayerExists(
                 doc.Database,
                 style.LayerName,
                 style.Color ?? byLayerCreationColor,
@@ -804,7 +804,7 @@ namespace SmartSlopeGenerator.Cad
                 createdLayers.Add(newlyCreatedId);
             }
 
-            return resolved;
+            return warning;
         }
 
         /// <summary>

@@ -85,14 +85,14 @@ namespace SmartSlopeGenerator.Engine
             var error = PlanDistanceToSegment(pm, p1, p2);
             if (error <= tolerance)
             {
-                var q3 = pointAt(s1 + (s2 - s1) * 0.25);
-                var q4 = pointAt(s1 + (s2 - s1) * 0.75);
-                if (q3 is null || q4 is null)
+                var firstQuarter = pointAt(s1 + (s2 - s1) * 0.25);
+                var thirdQuarter = pointAt(s1 + (s2 - s1) * 0.75);
+                if (firstQuarter is null || thirdQuarter is null)
                 {
                     return;
                 }
 
-                error = Math.Max(PlanDistanceToSegment(Flatten(q3.Value), p1, p2), PlanDistanceToSegment(Flatten(q4.Value), p1, p2));
+                error = Math.Max(PlanDistanceToSegment(Flatten(firstQuarter.Value), p1, p2), PlanDistanceToSegment(Flatten(thirdQuarter.Value), p1, p2));
             }
 
             if (error <= tolerance)
@@ -135,9 +135,9 @@ namespace SmartSlopeGenerator.Engine
             {
                 // A symmetric hump peaks at the midpoint and hides its error there — probe two
                 // quarter-stations before settling for this level.
-                var q3 = Flatten(pointAt(s1 + (s2 - s1) * 0.25));
-                var q4 = Flatten(pointAt(s1 + (s2 - s1) * 0.75));
-                error = Math.Max(PlanDistanceToSegment(q3, p1, p2), PlanDistanceToSegment(q4, p1, p2));
+                var firstQuarter = Flatten(pointAt(s1 + (s2 - s1) * 0.25));
+                var thirdQuarter = Flatten(pointAt(s1 + (s2 - s1) * 0.75));
+                error = Math.Max(PlanDistanceToSegment(firstQuarter, p1, p2), PlanDistanceToSegment(thirdQuarter, p1, p2));
             }
 
             if (error <= tolerance)

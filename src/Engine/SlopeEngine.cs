@@ -27,16 +27,16 @@ namespace SmartSlopeGenerator.Engine
             List<SlopePrimitive> primitives = PatternGenerator.Generate(
                 request, samples, out int degenerateStations);
 
-            bool boundaryStopped = false;
+            bool boundaryDensityCapped = false;
             // Stays empty (never null) when no boundary is requested.
             IReadOnlyList<Pt3> boundary = new List<Pt3>();
             if (request.BuildBoundary)
-                boundary = BoundaryBuilder.Build(request, samples, crest, toe, out boundaryStopped);
+                boundary = BoundaryBuilder.Build(request, samples, crest, toe, out boundaryDensityCapped);
 
             return new SlopeResult(
                 primitives,
                 boundary,
-                new SlopeDiagnostics(samples.Count, degenerateStations, primitives.Count, boundaryStopped));
+                new SlopeDiagnostics(samples.Count, degenerateStations, primitives.Count, boundaryDensityCapped));
         }
 
         /// <summary>Sample list shared by both preview and commit.</summary>

@@ -47,11 +47,11 @@ namespace SmartSlopeGenerator.Engine
             if (ys.Count < 2) throw new ArgumentException("A station chain needs at least two usable knots.");
             // The first surviving knot becomes the origin, so localX[0] and localY[0] are always
             // zero.
-            double origin = xs[0], originY = ys[0];
+            double originX = xs[0], originY = ys[0];
             double[] localX = new double[ys.Count], localY = new double[ys.Count];
             for (int i = 0; i < ys.Count; i++)
             {
-                localX[i] = xs[i] - origin;
+                localX[i] = xs[i] - originX;
                 localY[i] = ys[i] - originY;
             }
             stationsRepaired = !StationsUsable(rawStations);
@@ -86,7 +86,7 @@ namespace SmartSlopeGenerator.Engine
                     for (int i = 0; i < curveStations.Length; i++) curveStations[i] *= scale;
                 }
             }
-            return new StationChain(origin, originY, localX, localY, curveStations);
+            return new StationChain(originX, originY, localX, localY, curveStations);
         }
         /// <summary>
         /// Usable means finite, non-decreasing and with a positive overall span. Equal neighbours

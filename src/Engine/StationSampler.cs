@@ -13,7 +13,7 @@ namespace SmartSlopeGenerator.Engine
             // Tolerance for treating the requested range as the whole closed curve, scaled with
             // the step so that float noise in d1 and d2 still counts as a full loop.
             double epsClosed = Math.Max(step * 1e-6, 1e-9);
-            double yield = 1e-9;
+            double epsEnd = 1e-9;
 
             // Full loop. The station at curveLength is skipped because on a closed curve it
             // coincides with station 0.
@@ -21,7 +21,7 @@ namespace SmartSlopeGenerator.Engine
             {
                 for (double s = 0.0; s <= curveLength; s += step)
                 {
-                    if (curveLength - s < yield) break;
+                    if (curveLength - s < epsEnd) break;
                     stations.Add(s);
                 }
             }
@@ -32,7 +32,7 @@ namespace SmartSlopeGenerator.Engine
 
                 for (double s = high; s <= curveLength; s += step)
                 {
-                    if (curveLength - s < yield) break;
+                    if (curveLength - s < epsEnd) break;
                     stations.Add(s);
                 }
                 for (double s = 0.0; s <= low; s += step)

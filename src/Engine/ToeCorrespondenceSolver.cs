@@ -13,7 +13,7 @@ namespace SmartSlopeGenerator.Engine
         public static Pt3 Solve(double crestDist2D, ISampledCurve crest, ISampledCurve toe, IReadOnlyList<AdjustedRange> adjustments, out bool isManual)
         {
             isManual = false;
-            double tocLen = toe.Length;
+            double toeLen = toe.Length;
 
             if (adjustments != null && adjustments.Count > 0)
             {
@@ -37,12 +37,12 @@ namespace SmartSlopeGenerator.Engine
                         // Normalize bounds if closed
                         if (toe.IsClosed)
                         {
-                            while (mappedToeDist < 0) mappedToeDist += tocLen;
-                            while (mappedToeDist >= tocLen) mappedToeDist -= tocLen;
+                            while (mappedToeDist < 0) mappedToeDist += toeLen;
+                            while (mappedToeDist >= toeLen) mappedToeDist -= toeLen;
                         }
                         
                         // Clamp
-                        mappedToeDist = Math.Max(0.0, Math.Min(mappedToeDist, tocLen - 1e-6));
+                        mappedToeDist = Math.Max(0.0, Math.Min(mappedToeDist, toeLen - 1e-6));
                         
                         var p = toe.PointAtDistance(mappedToeDist);
                         return toe.ElevateToSource(p);

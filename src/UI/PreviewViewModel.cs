@@ -586,8 +586,8 @@ namespace SmartSlopeGenerator.UI
             {
                 switch (prim)
                 {
-                    case LineDef lerp:
-                        world.Add(new WLine(map(lerp.Start), map(lerp.End), brush, 1.6, null));
+                    case LineDef line:
+                        world.Add(new WLine(map(line.Start), map(line.End), brush, 1.6, null));
                         break;
                     case TriangleDef tri:
                         world.Add(new WPoly(new List<Pt2> { map(tri.BaseA), map(tri.BaseB), map(tri.Apex) },
