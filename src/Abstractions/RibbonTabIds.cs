@@ -4,7 +4,7 @@ namespace SmartSlopeGenerator.Abstractions
     public static class RibbonTabIds
     {
         /// <summary>
-        /// Must stay equal to RibbonBuilder.ObvaRiaTabId, the same shared tab identity.
+        /// RibbonBuilder.ObvaRiaTabId takes its value from here, the same shared tab identity.
         /// </summary>
         public const string ObvaRiaGroup = "OBVARIAGROUP_TOOLS_TAB";
         public const string ObvaRiaGroupTitle = "GR Tools";

@@ -18,8 +18,6 @@ namespace SmartSlopeGenerator.Cad
         /// At most two rebuilds per watch before giving up and telling the user to use the command.
         /// </summary>
         private const int MaxWatchRebuilds = 2;
-        private const string RibbonUnavailableMessage =
-            "Smart Slope Generator loaded. Type GR_DRAWSLOPE to draw slopes.";
 
         private readonly IRibbonBuilder _ribbonBuilder = new RibbonBuilder();
         private bool _itemInitializedHooked;
@@ -39,7 +37,7 @@ namespace SmartSlopeGenerator.Cad
             {
                 RibbonDiagnostics.InitializeBranch = "exception: " + ex.GetType().Name + " — " + ex.Message;
                 RibbonDiagnostics.LogOnly("Ribbon build failed: " + ex.GetType().Name + " — " + ex.Message);
-                RibbonDiagnostics.Report(RibbonUnavailableMessage);
+                RibbonDiagnostics.Report(HostInfo.RibbonUnavailableNotice);
             }
         }
 
@@ -53,7 +51,7 @@ namespace SmartSlopeGenerator.Cad
             if (!HostInfo.BuildRibbon)
             {
                 RibbonDiagnostics.InitializeBranch = "ribbon deliberately NOT built on GstarCAD (E-BF)";
-                RibbonDiagnostics.Report(RibbonUnavailableMessage);
+                RibbonDiagnostics.Report(HostInfo.RibbonUnavailableNotice);
                 return;
             }
 
@@ -124,7 +122,7 @@ namespace SmartSlopeGenerator.Cad
             catch (System.Exception ex)
             {
                 RibbonDiagnostics.LogOnly("Ribbon build failed on ItemInitialized: " + ex.Message);
-                RibbonDiagnostics.Report(RibbonUnavailableMessage);
+                RibbonDiagnostics.Report(HostInfo.RibbonUnavailableNotice);
             }
         }
 
@@ -143,7 +141,7 @@ namespace SmartSlopeGenerator.Cad
             catch (System.Exception ex)
             {
                 RibbonDiagnostics.LogOnly("Ribbon rebuild after QuitAborted failed: " + ex.Message);
-                RibbonDiagnostics.Report(RibbonUnavailableMessage);
+                RibbonDiagnostics.Report(HostInfo.RibbonUnavailableNotice);
             }
         }
 
@@ -161,11 +159,11 @@ namespace SmartSlopeGenerator.Cad
             catch (System.Exception ex)
             {
                 RibbonDiagnostics.LogOnly("Ribbon rebuild after a WSCURRENT workspace switch failed: " + ex.Message);
-                RibbonDiagnostics.Report(RibbonUnavailableMessage);
+                RibbonDiagnostics.Report(HostInfo.RibbonUnavailableNotice);
             }
         }
 
-        // --- Idle Watch Formalization ---
+        // --- Idle watch ---
         private void StartIdleWatch()
         {
             // Every rebuild restarts the watch with fresh counters, even if it was already
@@ -204,7 +202,7 @@ namespace SmartSlopeGenerator.Cad
                 {
                     StopIdleWatch();
                     RibbonDiagnostics.LogOnly("Idle watch gave up: the host discarded the panel after " + MaxWatchRebuilds + " rebuild(s).");
-                    RibbonDiagnostics.Report(RibbonUnavailableMessage);
+                    RibbonDiagnostics.Report(HostInfo.RibbonUnavailableNotice);
                     return;
                 }
 

@@ -21,12 +21,12 @@ namespace SmartSlopeGenerator.Cad
     internal sealed class RibbonBuilder : IRibbonBuilder
     {
         // 'GR Tools' tab ID.
-        public const string ObvaRiaTabId = "OBVARIAGROUP_TOOLS_TAB";
+        public const string ObvaRiaTabId = RibbonTabIds.ObvaRiaGroup;
         /// <summary>
-        /// Kept equal to RibbonTabIds.ObvaRiaGroup and ObvaRiaGroupTitle, so another assembly's
+        /// Taken from RibbonTabIds.ObvaRiaGroup and ObvaRiaGroupTitle, so another assembly's
         /// lookup by Id finds the same shared tab instead of adding a second one.
         /// </summary>
-        public const string ObvaRiaTabTitle = "GR Tools";
+        public const string ObvaRiaTabTitle = RibbonTabIds.ObvaRiaGroupTitle;
 
         private const string PanelId = "SSG_SLOPE_TOOLS_PANEL";
         /// <summary>
@@ -91,7 +91,7 @@ namespace SmartSlopeGenerator.Cad
             RibbonTab? panelTab = FindPanelTab(ribbon);
             // The plan only decides; every ribbon change below follows its flags. The last
             // argument is true when our panel currently sits on a tab other than 'GR Tools'.
-            var d = SmartSlopeGenerator.Abstractions.RibbonTeardown.Plan(
+            var d = RibbonTeardown.Plan(
                 trigger,
                 grTab != null,
                 grTab == null
@@ -275,7 +275,7 @@ namespace SmartSlopeGenerator.Cad
             };
 
             // Without a directory or guide file, the button simply has no F1 help.
-            if (HelpLocator.TryGetHelpUri(TryGetAssemblyDirectory(), File.Exists, "GR_DRAWSLOPE", out Uri helpUri))
+            if (HelpLocator.TryGetHelpUri(TryGetAssemblyDirectory(), File.Exists, HelpLocator.DrawSlopeFragment, out Uri helpUri))
             {
                 btnMain.HelpSource = helpUri;
             }

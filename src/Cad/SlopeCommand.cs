@@ -732,7 +732,7 @@ namespace SmartSlopeGenerator.Cad
                 {
                     doc.Editor.WriteMessage(
                         "\nBackground mask: the detailed boundary would exceed "
-                        + 10000
+                        + BoundaryBuilder.MaxBoundaryPoints
                         + " points on this geometry — using the station-resolution boundary instead.");
                 }
 
@@ -820,9 +820,9 @@ namespace SmartSlopeGenerator.Cad
                          _commit.Describe(),
                          acEx.ErrorStatus.ToString(),
                          (int)acEx.ErrorStatus,
-                         "GstarCAD",
+                         HostInfo.HostName,
                          PluginVersion,
-                         "SmartSlopeGenerator.ribbon.gstarcad.log"))
+                         HostInfo.RibbonLogFileName))
             {
                 ed.WriteMessage("\n" + line);
             }

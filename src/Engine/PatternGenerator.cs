@@ -70,7 +70,7 @@ namespace SmartSlopeGenerator.Engine
                         double r = request.Step * 0.06;
                         // The circle sits r*6 beyond the stroke end; for example, Step 10 gives r
                         // 0.6 and a centre 3.6 past the end.
-                        var center = strokeEnd + dir * (r * 3.0) * 2.0;
+                        var center = strokeEnd + dir * (r * 6.0);
                         primitives.Add(new CircleDef(center, r) { Side = topSide });
                     }
                     else if (request.Ending == StrokeEnding.TickTShape && hasPerp)

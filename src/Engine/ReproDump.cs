@@ -126,7 +126,7 @@ namespace SmartSlopeGenerator.Engine
         public double TaperBaseWidthPercent { get; set; }
         public bool SkipOverlappingStrokes { get; set; }
         /// <summary>See SlopeRequest.SimplifyStepFraction (0.05 when absent from a capture).</summary>
-        public double SimplifyStepFraction { get; set; } = 0.05;
+        public double SimplifyStepFraction { get; set; } = CurveSimplifier.DefaultStepFraction;
         public List<ReproAdjustedRange> Adjustments { get; set; } = new List<ReproAdjustedRange>();
 
         public static ReproRequest From(SlopeRequest r) => new ReproRequest

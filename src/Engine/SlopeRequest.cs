@@ -40,7 +40,7 @@ namespace SmartSlopeGenerator.Engine
         PerpendicularTo Perpendicular = PerpendicularTo.BottomLine,
         double TaperBaseWidthPercent = 25.0,
         bool SkipOverlappingStrokes = true,
-        double SimplifyStepFraction = 0.05)
+        double SimplifyStepFraction = CurveSimplifier.DefaultStepFraction)
     {
         /// <summary>Boundary simplification tolerance in drawing units: <see cref="Step"/> times <see cref="SimplifyStepFraction"/>.</summary>
         public double SimplifyTolerance => Step * SimplifyStepFraction;

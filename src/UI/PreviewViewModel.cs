@@ -25,6 +25,7 @@ namespace SmartSlopeGenerator.UI
         private const double CentreY = 47;
         private const double RoadEdgeBottomY = 54;
         private const double CanvasMargin = 14;
+        private const double MinCanvasSide = 40;
 
         // Cut band is ABOVE the road, fill band BELOW. The two plan bands are
         // mirrored across the road's centre line (y 47), so each band's
@@ -195,7 +196,7 @@ namespace SmartSlopeGenerator.UI
         {
             // A width or height under 40 is ignored, so a collapsed or zero layout pass never
             // drives the fit, and the 620×290 fallback stays in use.
-            if (width < RoadEdgeTopY || height < RoadEdgeTopY) return;  // not yet rendered — keep fallback size
+            if (width < MinCanvasSide || height < MinCanvasSide) return;  // not yet rendered — keep fallback size
             _canvasW = width;
             _canvasH = height;
             if (_hasInputs) Rebuild();
@@ -562,7 +563,7 @@ namespace SmartSlopeGenerator.UI
                 Perpendicular: _perpendicular,
                 TaperBaseWidthPercent: _taperWidthPercent,
                 SkipOverlappingStrokes: _skipOverlapping,
-                0.05);
+                SimplifyStepFraction: CurveSimplifier.DefaultStepFraction);
 
             if (!SlopeRequestValidator.Validate(request).IsValid)
             {

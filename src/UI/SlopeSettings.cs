@@ -47,7 +47,7 @@ public sealed class SlopeSettings
     public bool GroupObjects { get; set; } = true;
     public double TaperBaseWidthPercent { get; set; } = 25.0;
     public bool SkipOverlappingStrokes { get; set; } = true;
-    public double SimplifyStepFraction { get; set; } = 0.05;
+    public double SimplifyStepFraction { get; set; } = CurveSimplifier.DefaultStepFraction;
 
     public string CutLayerName { get; set; } = "C-TOPO-SLOPE-CUT";
     public string FillLayerName { get; set; } = "C-TOPO-SLOPE-FILL";
