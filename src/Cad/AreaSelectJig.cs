@@ -5,7 +5,6 @@ using Gssoft.Gscad.EditorInput;
 using Gssoft.Gscad.Geometry;
 using SmartSlopeGenerator.Abstractions;
 using SmartSlopeGenerator.Engine;
-using AcGeo = Gssoft.Gscad.Geometry;
 
 namespace SmartSlopeGenerator.Cad
 {
@@ -59,8 +58,8 @@ namespace SmartSlopeGenerator.Cad
             // Distances are measured along the line opposite the one the slope is perpendicular
             // to: the bottom line when perpendicular to the top line, otherwise the top line.
             var previewCurve = _baseRequest.Perpendicular == PerpendicularTo.TopLine ? _toe : _crest;
-            double startDist = ((ISampledCurve)previewCurve).DistanceAtPoint(GeoBridge.FromCad(_startPt));
-            double endDist = ((ISampledCurve)previewCurve).DistanceAtPoint(GeoBridge.FromCad(_currentPt));
+            double startDist = previewCurve.DistanceAtPoint(GeoBridge.FromCad(_startPt));
+            double endDist = previewCurve.DistanceAtPoint(GeoBridge.FromCad(_currentPt));
 
             SlopeRequest previewReq = _baseRequest with { StartDistance = startDist, EndDistance = endDist };
             // Invalid ranges, such as while the cursor is off the curve, draw nothing but keep the

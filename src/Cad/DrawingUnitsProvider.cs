@@ -2,7 +2,6 @@ using System;
 using Gssoft.Gscad.DatabaseServices;
 using SmartSlopeGenerator.Abstractions;
 using SmartSlopeGenerator.Engine;
-using AcGeo = Gssoft.Gscad.Geometry;
 
 namespace SmartSlopeGenerator.Cad
 {

@@ -5,7 +5,6 @@ using Gssoft.Gscad.Geometry;
 using Gssoft.Gscad.Colors;
 using SmartSlopeGenerator.Abstractions;
 using SmartSlopeGenerator.Engine;
-using AcGeo = Gssoft.Gscad.Geometry;
 
 namespace SmartSlopeGenerator.Cad
 {
@@ -62,7 +61,7 @@ namespace SmartSlopeGenerator.Cad
             if (style.Color != null && style.Color.IsTrueColor)
                 ent.Color = CadColorBridge.ToAcColor(style.Color);
             else
-                ent.ColorIndex = (int)SlopeStyleResolver.EntityColorIndex(style);
+                ent.ColorIndex = SlopeStyleResolver.EntityColorIndex(style);
 
             ent.Linetype = "ByLayer";
             ent.LineWeight = LineWeight.ByLayer;
@@ -139,8 +138,8 @@ namespace SmartSlopeGenerator.Cad
             double w = System.Math.Sqrt((t.BaseA.X - t.BaseB.X) * (t.BaseA.X - t.BaseB.X) +
                                         (t.BaseA.Y - t.BaseB.Y) * (t.BaseA.Y - t.BaseB.Y));
             Polyline pl = new Polyline();
-            pl.AddVertexAt(0, new AcGeo.Point2d((t.BaseA.X + t.BaseB.X) / 2, (t.BaseA.Y + t.BaseB.Y) / 2), 0, w, 0);
-            pl.AddVertexAt(1, new AcGeo.Point2d(t.Apex.X, t.Apex.Y), 0, 0, 0);
+            pl.AddVertexAt(0, new Point2d((t.BaseA.X + t.BaseB.X) / 2, (t.BaseA.Y + t.BaseB.Y) / 2), 0, w, 0);
+            pl.AddVertexAt(1, new Point2d(t.Apex.X, t.Apex.Y), 0, 0, 0);
             return pl;
         }
     }

@@ -23,7 +23,7 @@ public sealed class RibbonDiagCommand
         {
             // A throwing ribbon probe is reported and the assembly and state sections are still
             // written.
-            foreach (var line in ((SmartSlopeGenerator.Abstractions.IRibbonBuilder)new SmartSlopeGenerator.Cad.RibbonBuilder()).DescribeRibbon()
+            foreach (var line in new RibbonBuilder().DescribeRibbon()
                          .Split(new[] { "\r\n", "\n" }, System.StringSplitOptions.RemoveEmptyEntries))
             {
                 ed.WriteMessage("\n" + line);
@@ -54,9 +54,9 @@ public sealed class RibbonDiagCommand
             ed.WriteMessage("\n    at " + location);
         }
         ed.WriteMessage("\n--- extension state ---");
-        ed.WriteMessage("\nInitialize branch : " + SmartSlopeGenerator.Cad.RibbonDiagnostics.InitializeBranch);
-        ed.WriteMessage("\nDiagnostic log    : " + SmartSlopeGenerator.Cad.RibbonDiagnostics.LogFilePath);
-        var recent = SmartSlopeGenerator.Cad.RibbonDiagnostics.RecentEvents;
+        ed.WriteMessage("\nInitialize branch : " + RibbonDiagnostics.InitializeBranch);
+        ed.WriteMessage("\nDiagnostic log    : " + RibbonDiagnostics.LogFilePath);
+        var recent = RibbonDiagnostics.RecentEvents;
         ed.WriteMessage("\nBuffered events   : " + recent.Count);
         foreach (var ev in recent)
         {

@@ -91,7 +91,7 @@ namespace SmartSlopeGenerator.Cad
 
                     // Start and end must be measured on this same curve, or the two distances
                     // would not share a chainage.
-                    ISampledCurve alignment = perpToTop ? (ISampledCurve)toeSampled : crestSampled;
+                    ISampledCurve alignment = perpToTop ? toeSampled : crestSampled;
                     globalStartDist = alignment.DistanceAtPoint(GeoBridge.FromCad(startPt.Value));
 
                     try

@@ -155,9 +155,7 @@ namespace SmartSlopeGenerator.Engine
         }
         public double StationAt(Pt3 query)
         {
-            double station;
-            Pt3 closest;
-            Project(query, out closest, out station);
+            Project(query, out _, out double station);
             return station;
         }
     }

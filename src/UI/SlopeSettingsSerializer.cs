@@ -1,3 +1,4 @@
+using SmartSlopeGenerator.Abstractions;
 using SmartSlopeGenerator.Engine;
 using SmartSlopeGenerator.Engine.Serialization;
 
@@ -37,7 +38,7 @@ public static class SlopeSettingsSerializer
         void D(string n, double v) { doc.Doubles[n] = v; doc.WriteOrder.Add(n); }
         void B(string n, bool v) { doc.Bools[n] = v; doc.WriteOrder.Add(n); }
         void T(string n, string v) { doc.Strings[n] = v; doc.WriteOrder.Add(n); }
-        void C(string n, SmartSlopeGenerator.Abstractions.CadColor v) { doc.Colors[n] = v; doc.WriteOrder.Add(n); }
+        void C(string n, CadColor v) { doc.Colors[n] = v; doc.WriteOrder.Add(n); }
 
         D(nameof(SlopeSettings.Step), s.Step);
         D(nameof(SlopeSettings.RatioPercent), s.RatioPercent);
@@ -147,7 +148,7 @@ public static class SlopeSettingsSerializer
     /// as "no colour" (null). Any other value leaves the default in place.
     /// </summary>
     private static bool TryColor(SlopeSettingsJson.SettingsDocument d, string name,
-        out SmartSlopeGenerator.Abstractions.CadColor value)
+        out CadColor value)
     {
         // A found colour object wins over any same-named string entry.
         if (d.Colors.TryGetValue(name, out value!)) return true;
