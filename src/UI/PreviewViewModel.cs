@@ -649,7 +649,7 @@ namespace SmartSlopeGenerator.UI
             {
                 // This spans -10..110 in 16 steps of 7.5 units: i 0 gives -10, i 8 gives 50 and i
                 // 16 gives 110.
-                double x = -GroundOverrunWorldUnits + (SceneWidth + 2 * GroundOverrunWorldUnits) * i / (double)segments;
+                double x = -GroundOverrunWorldUnits + (SceneWidth + 2 * GroundOverrunWorldUnits) * i / segments;
                 // The period is SceneWidth, so one full cycle covers x 0..100 and the overrun
                 // repeats the wave's ends.
                 double y = baseY + amplitude * System.Math.Sin(2 * System.Math.PI * x / SceneWidth + phase);
